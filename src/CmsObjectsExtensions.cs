@@ -1,6 +1,6 @@
 /*
  * Turns a page reference into text with only its page id and remote site, so ID 42 with work id 7
- * gives the same text as plain 42.
+ * gives the same text as plain 42, and tells a missing or empty page reference.
  */
 using EPiServer.Core;
 
@@ -12,6 +12,11 @@ namespace Jalrelix.EPiServer.Cms
         {
             var normalized = new PageReference(pageLink.ID, pageLink.RemoteSite);
             return normalized.ToString();
+        }
+
+        public static bool IsNullOrEmpty(this PageReference pageLink)
+        {
+            return pageLink == null || pageLink.CompareToIgnoreWorkID(PageReference.EmptyReference);
         }
     }
 }

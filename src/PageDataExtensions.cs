@@ -92,6 +92,14 @@ namespace Jalrelix.EPiServer.Cms {
       return page;
     }
 
+    /// <summary>
+    /// Converts each page of the collection to its typed form, as TryAsTyped does for one page.
+    /// </summary>
+    public static PageDataCollection TryAsTyped(this PageDataCollection pages) {
+      pages.ValidateNotNullArgument("pages");
+      return new PageDataCollection(pages.Select(x => x.TryAsTyped()));
+    }
+
     public static IEnumerable<UnifiedFile> GetPageFiles(this PageData page) {
       page.ValidateNotNullArgument("page");
 

@@ -1,0 +1,7 @@
+<%@ Control Language="C#" Inherits="System.Web.Mvc.ViewUserControl<Jalrelix.EPiServer.UI.Models.ErrorModel>" %>
+<%-- Stand-in framework view: an index overview part that failed, with the reason. --%>
+<div class="error">
+    <h2><%: Model.Heading %></h2>
+    <%= Model.MessageHtml %>
+    <p><%: Model.Exception.Message %></p>
+</div>
