@@ -1,6 +1,7 @@
 /*
  * Reports whether a string parses as an absolute URI via Uri.TryCreate, discarding the parsed
- * value. Null or relative input gives false.
+ * value. Null or relative input gives false; a path from the site root such as "/about/" is
+ * relative too, which Mono's Uri would otherwise take for a file path.
  */
 using System;
 using Jalrelix.Api;
@@ -15,7 +16,7 @@ namespace Jalrelix.EPiServer.Cms
         public static bool IsAbsoluteUrl(this string url)
         {
             Uri uriResult;
-            return Uri.TryCreate(url, UriKind.Absolute, out uriResult);
+            return Uri.TryCreate(url, UriKind.Absolute, out uriResult) && !url.StartsWith("/");
         }
     }
 }
