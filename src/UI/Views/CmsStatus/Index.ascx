@@ -1,4 +1,5 @@
-<%@ Control Language="C#" Inherits="System.Web.Mvc.ViewUserControl<Jalrelix.EPiServer.Cms.UI.Models.CmsStatusModel>" %>
+<%@ Control Language="C#" Inherits="System.Web.Mvc.ViewUserControl`1[[Jalrelix.EPiServer.Cms.UI.Models.CmsStatusModel, Jalrelix.EPiServer.Cms]]" %>
+<%@ Import Namespace="System.Web.Mvc.Html" %>
 <%-- CMS status overview: the configured sites, each linking to its details, then the counts over all sites. --%>
 <h2>Sites</h2>
 <ul>

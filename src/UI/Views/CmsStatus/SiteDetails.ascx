@@ -1,4 +1,4 @@
-<%@ Control Language="C#" Inherits="System.Web.Mvc.ViewUserControl<Jalrelix.EPiServer.Cms.UI.Models.SiteStatusModel>" %>
+<%@ Control Language="C#" Inherits="System.Web.Mvc.ViewUserControl`1[[Jalrelix.EPiServer.Cms.UI.Models.SiteStatusModel, Jalrelix.EPiServer.Cms]]" %>
 <%-- Index counts of one site, or of all sites when no site is named: pages, pages per page type and per language. --%>
 <h2><%: Model.SiteName ?? "All sites" %></h2>
 <% if (Model.SiteId != null) { %><p>Site id <%: Model.SiteId %>, start page <%: Model.SiteStartpageId %></p><% } %>

@@ -1,4 +1,4 @@
-<%@ Control Language="C#" Inherits="System.Web.Mvc.ViewUserControl<Jalrelix.EPiServer.UI.Models.ErrorModel>" %>
+<%@ Control Language="C#" Inherits="System.Web.Mvc.ViewUserControl`1[[Jalrelix.EPiServer.UI.Models.ErrorModel, Jalrelix.EPiServer]]" %>
 <%-- Stand-in framework view: an index overview part that failed, with the reason. --%>
 <div class="error">
     <h2><%: Model.Heading %></h2>
