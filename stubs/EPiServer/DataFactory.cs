@@ -47,10 +47,11 @@ namespace EPiServer
             return GetPage(pageLink, LanguageSelector.AutoDetect());
         }
 
+        /// <summary>Null when the page has no version in the selected language.</summary>
         public PageData GetPage(PageReference pageLink, ILanguageSelector selector)
         {
             var page = Find(pageLink, selector);
-            if (page == null)
+            if (page == null && Find(pageLink, null) == null)
             {
                 throw new KeyNotFoundException(string.Format("Page {0} [{1}] not found", pageLink, selector.LanguageBranch));
             }
