@@ -130,6 +130,12 @@ namespace Jalrelix.EPiServer.Cms.Tests
             return Hit(id) != null;
         }
 
+        /// <summary>Deleting a page drains the module's page queue before it returns.</summary>
+        public static void DrainPageQueue()
+        {
+            DataFactory.Instance.Delete(Publish(Unique("Drain")).PageLink, true);
+        }
+
         /// <summary>Waits for the module's background queue, up to five seconds.</summary>
         public static void Eventually(Func<bool> condition)
         {

@@ -33,7 +33,7 @@ namespace Jalrelix.EPiServer.Cms.Tests
         {
             UnifiedFile file;
             PublishWithFile(Unique("Owner"), out file);
-            Eventually(() => Indexed(FileId(file.VirtualPath)));
+            DrainPageQueue();
             EPiSearchClient.Instance.Delete(typeof(UnifiedFile), FileId(file.VirtualPath));
 
             Write(file.VirtualPath, "changed");

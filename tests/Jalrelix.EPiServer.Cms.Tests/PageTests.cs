@@ -89,7 +89,7 @@ namespace Jalrelix.EPiServer.Cms.Tests
         {
             UnifiedFile file;
             var page = PublishWithFile(Unique("WithFile"), out file);
-            Eventually(() => Indexed(FileId(file.VirtualPath)));
+            DrainPageQueue();
             EPiSearchClient.Instance.Delete(typeof(UnifiedFile), FileId(file.VirtualPath));
 
             PageIndexer.Instance.Index(new[] { page }, new IndexOptions { IndexPageFiles = false });
