@@ -35,6 +35,7 @@ namespace Jalrelix.EPiServer.Cms.Tests
             var external = new PageData { ParentLink = Start.PageLink, PageName = Unique("External"), PageTypeID = 2, LanguageBranch = "en", LinkURL = "http://www.example.com/" };
             global::EPiServer.DataFactory.Instance.Save(external, global::EPiServer.DataAccess.SaveAction.Save);
             var failing = Publish(Unique("Failing"));
+            DrainPageQueue();
             var conventions = PageIndexer.Instance.Conventions;
             PageIndexer.Instance.Conventions = new DefaultPageIndexerConventions { ShouldIndexConvention = new FailFor(failing) };
             try
