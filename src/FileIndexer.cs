@@ -267,7 +267,11 @@ namespace Jalrelix.EPiServer.Cms
             // change the error counters or the completion message.
             try
             {
-                EPiSearchClient.Instance.Delete<UnifiedFile>((x) => Filters.Before(x.GetTimestamp(), startTime)); // remove records that are no longer available or have been updated.
+                // Only the providers re-indexed here, so page files, which PageIndexer keeps, stay.
+                foreach (var vpp in vppList)
+                {
+                    EPiSearchClient.Instance.Delete<UnifiedFile>((x) => Filters.Before(x.GetTimestamp(), startTime) & x.Provider.ProviderName.Match(vpp.ProviderName)); // remove records that are no longer available or have been updated.
+                }
             }
             catch (Exception deleteException)
             {

@@ -72,17 +72,26 @@ namespace Jalrelix
             return copy;
         }
 
-        /// <summary>Reads x => Filters.Match(x.Field, value) or Filters.Before(x.Field, value).</summary>
+        /// <summary>Reads x => Filters.Match(x.Field, value), Filters.Before(x.Field, value) and their combinations with &amp;.</summary>
         internal SearchQuery With(LambdaExpression filter)
         {
-            var call = filter.Body as MethodCallExpression;
+            return With(Read(filter.Body));
+        }
+
+        private Filter Read(Expression filter)
+        {
+            if (filter.NodeType == ExpressionType.And)
+            {
+                return new AndFilter(Read(((BinaryExpression)filter).Left), Read(((BinaryExpression)filter).Right));
+            }
+            var call = filter as MethodCallExpression;
             if (call == null || call.Method.DeclaringType != typeof(Jalrelix.Filters))
             {
                 throw new NotSupportedException("A filter expression calls Filters.Match or Filters.Before: " + filter);
             }
             var field = Client.Conventions.FieldNameConvention.GetFieldName(call.Arguments[0]);
             var value = Expression.Lambda(call.Arguments[1]).Compile().DynamicInvoke();
-            return With(call.Method.Name == "Before" ? (Filter)new RangeFilter(field, (DateTime)value) : new TermFilter(field, value));
+            return call.Method.Name == "Before" ? (Filter)new RangeFilter(field, (DateTime)value) : new TermFilter(field, value);
         }
 
         internal IList<SearchHit> Matching()
@@ -351,6 +360,11 @@ namespace Jalrelix.Api.Querying
     public abstract class Filter
     {
         public abstract bool Matches(SearchHit hit);
+
+        public static Filter operator &(Filter left, Filter right)
+        {
+            return new Filters.AndFilter(left, right);
+        }
     }
 }
 
@@ -377,6 +391,19 @@ namespace Jalrelix.Api.Querying.Filters
         public JToken Value { get; private set; }
 
         public override bool Matches(SearchHit hit) { return SearchQuery.Values(hit.Document, Field).Any(x => JToken.DeepEquals(x, Value)); }
+    }
+
+    public class AndFilter : Filter
+    {
+        private readonly Filter left, right;
+
+        public AndFilter(Filter left, Filter right)
+        {
+            this.left = left;
+            this.right = right;
+        }
+
+        public override bool Matches(SearchHit hit) { return left.Matches(hit) && right.Matches(hit); }
     }
 
     public class RangeFilter : Filter

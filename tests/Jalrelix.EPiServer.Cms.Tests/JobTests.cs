@@ -5,6 +5,7 @@
 using System;
 using System.Threading.Tasks;
 using EPiServer.Core;
+using EPiServer.Web.Hosting;
 using Jalrelix.EPiServer.Cms.Conventions;
 using Jalrelix.EPiServer.Cms.Job;
 using NUnit.Framework;
@@ -17,7 +18,8 @@ namespace Jalrelix.EPiServer.Cms.Tests
         [Test]
         public void ExecuteReindexesPagesThenFilesAndRemovesStaleEntries()
         {
-            var page = Publish(Unique("Page"));
+            UnifiedFile pageFile;
+            var page = PublishWithFile(Unique("Page"), out pageFile);
             var stale = new PageData { PageLink = new PageReference(99999), PageGuid = Guid.NewGuid(), LanguageBranch = "en" };
             EPiSearchClient.Instance.Index(stale);
 
@@ -25,7 +27,7 @@ namespace Jalrelix.EPiServer.Cms.Tests
 
             Assert.That(report, Does.Contain("[Page]: Reindexing completed.<br />").And.Contain("[File]: Reindexing completed."));
             Assert.That(report.IndexOf("[Page]"), Is.LessThan(report.IndexOf("[File]")));
-            Assert.That(Indexed(PageId(page)), Is.True);
+            Assert.That(Indexed(PageId(page)) && Indexed(FileId(pageFile.VirtualPath)), Is.True);
             Assert.That(Indexed(PageId(stale)), Is.False);
         }
 
