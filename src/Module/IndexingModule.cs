@@ -268,7 +268,12 @@ namespace Jalrelix.EPiServer.Cms.Module
         {
             if (PageIndexer.Instance.Invisible)
             {
-                pageIndexingQueue.Enqueue(page);
+                // Taken under the queue's lock: a drain running on the thread pool must not see
+                // the queue change under it.
+                lock (pageIndexingQueue)
+                {
+                    pageIndexingQueue.Enqueue(page);
+                }
                 // Wakes the background drain at once instead of waiting for the timeout.
                 pageIndexQueuePing.Set();
                 return;
@@ -382,7 +387,12 @@ namespace Jalrelix.EPiServer.Cms.Module
 
             if (FileIndexer.Instance.Invisible)
             {
-                fileIndexingQueue.Enqueue(file);
+                // Taken under the queue's lock: a drain running on the thread pool must not see
+                // the queue change under it.
+                lock (fileIndexingQueue)
+                {
+                    fileIndexingQueue.Enqueue(file);
+                }
                 fileIndexQueuePing.Set();
                 return;
             }
