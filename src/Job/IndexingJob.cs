@@ -64,8 +64,7 @@ namespace Jalrelix.EPiServer.Cms.Job
                     message += "<br />" + statusReport.ToString().Replace("\n", "<br />");
                 }
 
-                // statusReport is not cleared between the passes, so the text appended after the
-                // file report also contains the page pass errors.
+                statusReport.Clear();
                 FileIndexer.ReIndexResult fileResult = FileIndexer.Instance.ReIndex(s =>
                 {
                     if (s.IsError)

@@ -45,6 +45,7 @@ namespace Jalrelix.EPiServer.Cms.Tests
                 var report = new IndexingJob().Execute();
 
                 Assert.That(report, Does.Contain("An error occured while filtering Page: " + failing.PageLink).And.Contain("Number of page errors: 1"));
+                Assert.That(report.Substring(report.IndexOf("[File]:")), Does.Not.Contain("filtering Page"));
                 Assert.That(Indexed(PageId(external)) || Indexed(PageId(failing)), Is.False);
             }
             finally
