@@ -2,7 +2,8 @@
  * Stand-in for the CMS (EPiServer CMS 6) file system: unified file providers whose files and
  * folders are real files under a folder on disk, a versioning provider whose files can be checked
  * out (it keeps only the latest content), and the static file and folder events that copy, move,
- * delete, change and check-in raise. No access checks are made.
+ * delete, change and check-in raise. Each file gets a permanent link that moves with it; links are
+ * not resolved back to files. No access checks are made.
  */
 using System;
 using System.Collections;
@@ -53,8 +54,8 @@ namespace EPiServer.Web.Hosting
 
         public UnifiedDirectory Parent { get { return (UnifiedDirectory)Provider.GetDirectory(VirtualPathUtility.GetDirectory(VirtualPath)); } }
 
-        /// <summary>The stand-in keeps no permanent links: a file's link is its path.</summary>
-        public string PermanentLinkVirtualPath { get { return VirtualPath; } }
+        /// <summary>Stays the same when the file or a folder above it is moved; a copy gets its own.</summary>
+        public string PermanentLinkVirtualPath { get { return Provider.LinkOf(VirtualPath); } }
 
         public override Stream Open()
         {
@@ -76,6 +77,7 @@ namespace EPiServer.Web.Hosting
         public void MoveTo(string newVirtualPath)
         {
             File.Move(LocalPath, VirtualPathHandler.Instance.LocalPathOf(newVirtualPath));
+            Provider.MoveLinks(VirtualPath, newVirtualPath);
             Raise(UnifiedFileMoved, VirtualPath, newVirtualPath);
         }
 
@@ -83,6 +85,7 @@ namespace EPiServer.Web.Hosting
         {
             Raise(UnifiedFileDeleting, VirtualPath, null);
             File.Delete(LocalPath);
+            Provider.MoveLinks(VirtualPath, null);
         }
 
         protected void RaiseCheckedIn()
@@ -194,6 +197,7 @@ namespace EPiServer.Web.Hosting
         public void MoveTo(string newVirtualPath)
         {
             Directory.Move(LocalPath, VirtualPathHandler.Instance.LocalPathOf(newVirtualPath));
+            Provider.MoveLinks(VirtualPath, VirtualPathUtility.AppendTrailingSlash(newVirtualPath));
             UnifiedFile.Raise(UnifiedDirectoryMoved, VirtualPath, newVirtualPath);
         }
 
@@ -201,6 +205,7 @@ namespace EPiServer.Web.Hosting
         {
             UnifiedFile.Raise(UnifiedDirectoryDeleting, VirtualPath, null);
             Directory.Delete(LocalPath, true);
+            Provider.MoveLinks(VirtualPath, null);
         }
 
         private static void Copy(string source, string target)
@@ -234,6 +239,32 @@ namespace EPiServer.Web.Hosting
         public string PhysicalPath { get; private set; }
         public bool ShowInFileManager { get; private set; }
         internal Dictionary<string, AccessControlList> Acls { get; } = new Dictionary<string, AccessControlList>();
+        private readonly Dictionary<string, string> links = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>The permanent link of the file at the path, made when first asked for.</summary>
+        internal string LinkOf(string virtualPath)
+        {
+            lock (links)
+            {
+                string link;
+                if (!links.TryGetValue(virtualPath, out link)) links[virtualPath] = link = "/link/" + Guid.NewGuid().ToString("N") + Path.GetExtension(virtualPath);
+                return link;
+            }
+        }
+
+        /// <summary>Carries the links of the file at oldPath, or of the files below the folder at oldPath, to newPath; drops them when newPath is null.</summary>
+        internal void MoveLinks(string oldPath, string newPath)
+        {
+            lock (links)
+            {
+                foreach (var path in links.Keys.Where(x => x.Equals(oldPath, StringComparison.OrdinalIgnoreCase) || (oldPath.EndsWith("/") && x.StartsWith(oldPath, StringComparison.OrdinalIgnoreCase))).ToList())
+                {
+                    var link = links[path];
+                    links.Remove(path);
+                    if (newPath != null) links[newPath + path.Substring(oldPath.Length)] = link;
+                }
+            }
+        }
 
         public override VirtualFile GetFile(string virtualPath)
         {

@@ -114,10 +114,10 @@ namespace Jalrelix.EPiServer.Cms.Tests
             return "default_" + page.PageGuid + "_" + language;
         }
 
+        /// <summary>The document id of the file now at the path.</summary>
         public static string FileId(string virtualPath)
         {
-            var provider = VirtualPathHandler.Instance.VirtualPathProviders.Keys.OfType<VirtualPathUnifiedProvider>().First(x => virtualPath.StartsWith(x.VirtualPathRoot));
-            return provider.ProviderName + "_" + virtualPath;
+            return ((UnifiedFile)VirtualPathHandler.Instance.GetFile(virtualPath)).GetIndexId();
         }
 
         public static SearchHit Hit(string id)

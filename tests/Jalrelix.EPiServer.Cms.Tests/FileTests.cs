@@ -5,6 +5,7 @@
 using System.Linq;
 using System.Web.Hosting;
 using EPiServer.Web.Hosting;
+using Jalrelix.Api;
 using Jalrelix.EPiServer.Cms.Conventions;
 using NUnit.Framework;
 using static Jalrelix.EPiServer.Cms.Tests.Cms;
@@ -18,14 +19,18 @@ namespace Jalrelix.EPiServer.Cms.Tests
         {
             var path = "/Global/" + Unique("file") + ".txt";
             var file = Write(path);
-            Eventually(() => Indexed(FileId(path)));
+            var id = FileId(path);
+            Eventually(() => Indexed(id));
 
             file.CopyTo(path + ".copy");
+            var copyId = FileId(path + ".copy");
+            Eventually(() => Indexed(copyId));
             ((UnifiedFile)VirtualPathHandler.Instance.GetFile(path + ".copy")).MoveTo(path + ".moved");
-            Eventually(() => Indexed(FileId(path + ".moved")));
+            Eventually(() => Hit(copyId).Document["VirtualPath"].ToString() == path + ".moved");
+            Assert.That(EPiSearchClient.Instance.Search<UnifiedFile>().Filter(x => x.VirtualPath.Match(path + ".copy")).GetResult().Hits, Is.Empty);
 
             file.Delete();
-            Assert.That(Indexed(FileId(path)), Is.False);
+            Assert.That(Indexed(id), Is.False);
         }
 
         [Test]
@@ -48,13 +53,17 @@ namespace Jalrelix.EPiServer.Cms.Tests
             var folder = Folder("/Global/" + Unique("folder") + "/").VirtualPath;
             Write(folder + "a.txt");
             Write(Folder(folder + "sub/").VirtualPath + "b.txt");
-            Eventually(() => Indexed(FileId(folder + "sub/b.txt")));
+            var ids = new[] { FileId(folder + "a.txt"), FileId(folder + "sub/b.txt") };
+            Eventually(() => Indexed(ids[1]));
 
             Folder(folder).CopyTo(folder.TrimEnd('/') + "-copy/");
             Eventually(() => Indexed(FileId(folder.TrimEnd('/') + "-copy/a.txt")) && Indexed(FileId(folder.TrimEnd('/') + "-copy/sub/b.txt")));
+            var moved = folder.TrimEnd('/') + "-moved/";
+            Folder(folder).MoveTo(moved);
+            Eventually(() => Hit(ids[1]).Document["VirtualPath"].ToString() == moved + "sub/b.txt");
 
-            Folder(folder).Delete();
-            Assert.That(Indexed(FileId(folder + "a.txt")) || Indexed(FileId(folder + "sub/b.txt")), Is.False);
+            Folder(moved).Delete();
+            Assert.That(ids.Any(Indexed), Is.False);
         }
 
         [Test]
