@@ -151,7 +151,7 @@ namespace Jalrelix.EPiServer.Cms
 
                 stringBuilder.AppendFormat("{0}.\nExecutionTime: {1}\nNumber of pages indexed: {2}\n",
                     Message,
-                    ExecutionTime.Minutes + "minutes " + ExecutionTime.Seconds % 60 + "seconds",
+                    (int)ExecutionTime.TotalMinutes + "minutes " + ExecutionTime.Seconds % 60 + "seconds",
                     IndexingCount);
 
                 if ( HasErrors )

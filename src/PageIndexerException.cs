@@ -13,7 +13,7 @@ namespace Jalrelix.EPiServer.Cms {
     public PageIndexerException(string message, Exception inner) : base(message, inner) {
     }
 
-    protected PageIndexerException(SerializationInfo info, StreamingContext context) {
+    protected PageIndexerException(SerializationInfo info, StreamingContext context) : base(info, context) {
     }
   }
 }
