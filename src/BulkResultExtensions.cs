@@ -13,9 +13,9 @@ namespace Jalrelix.EPiServer.Cms
         {
             // A null item list on the base result counts as empty before the new items are
             // appended.
-            var foo = (baseResult.Items ?? new BulkResultItem[0]).ToList();
-            foo.AddRange(bulkResult.Items);
-            baseResult.Items = foo;
+            var items = (baseResult.Items ?? new BulkResultItem[0]).ToList();
+            items.AddRange(bulkResult.Items);
+            baseResult.Items = items;
             baseResult.Took += bulkResult.Took;
         }
     }

@@ -156,10 +156,10 @@ namespace Jalrelix.EPiServer.Cms
                 // Resolves the provider root through the hosting environment. A root that does not
                 // come back as a UnifiedDirectory is skipped with a warning rather than failing
                 // the run.
-                VirtualDirectory iidea = GenericHostingEnvironment.Instance.VirtualPathProvider.GetDirectory(vpp.VirtualPathRoot);
+                VirtualDirectory rootDirectory = GenericHostingEnvironment.Instance.VirtualPathProvider.GetDirectory(vpp.VirtualPathRoot);
 
-                if (iidea is UnifiedDirectory)
-                    files.AddRange(GetFiles((UnifiedDirectory)iidea));
+                if (rootDirectory is UnifiedDirectory)
+                    files.AddRange(GetFiles((UnifiedDirectory)rootDirectory));
                 else
                     logger.Warn(string.Format("Only 'UnifiedDirectory' can be indexed by the {0}", typeof(FileIndexer).Name));
 
@@ -307,10 +307,10 @@ namespace Jalrelix.EPiServer.Cms
             List<UnifiedFile> files = new List<UnifiedFile>();
             foreach (var vpp in vppList)
             {
-                VirtualDirectory iidea = GenericHostingEnvironment.Instance.VirtualPathProvider.GetDirectory(vpp.VirtualPathRoot);
+                VirtualDirectory rootDirectory = GenericHostingEnvironment.Instance.VirtualPathProvider.GetDirectory(vpp.VirtualPathRoot);
 
-                if (iidea is UnifiedDirectory)
-                    files.AddRange(GetFiles((UnifiedDirectory)iidea));
+                if (rootDirectory is UnifiedDirectory)
+                    files.AddRange(GetFiles((UnifiedDirectory)rootDirectory));
                 else
                     logger.Warn(string.Format("Only 'UnifiedDirectory' can be indexed by the {0}", typeof(FileIndexer).Name));
                       
