@@ -145,7 +145,7 @@ namespace Jalrelix.EPiServer.Cms
                 {
                     if (vpp is VirtualPathUnifiedProvider)
                     {
-                        if (Conventions.ShouldIndexVPPConvention.ShouldIndex((VirtualPathUnifiedProvider)vpp) == true)
+                        if (Conventions.ShouldIndexVPPConvention.ShouldIndex(vpp) == true)
                             return !((VirtualPathUnifiedProvider)vpp).VirtualPathRoot.Equals(VirtualPathHandler.PageDirectoryRootVirtualPath);
                     }
                     return false;
@@ -299,7 +299,7 @@ namespace Jalrelix.EPiServer.Cms
                 {
                     if (vpp is VirtualPathUnifiedProvider)
                     {
-                        if (Conventions.ShouldIndexVPPConvention.ShouldIndex((VirtualPathUnifiedProvider)vpp) == true)
+                        if (Conventions.ShouldIndexVPPConvention.ShouldIndex(vpp) == true)
                             return !((VirtualPathUnifiedProvider)vpp).VirtualPathRoot.Equals(VirtualPathHandler.PageDirectoryRootVirtualPath);
                     }
                     return false;
@@ -382,7 +382,7 @@ namespace Jalrelix.EPiServer.Cms
             // FileIndexerException with the original as its inner exception.
             try
             {
-                result = (bool)(Conventions.ShouldIndexVPPConvention.ShouldIndex(file.Provider) == true);
+                result = Conventions.ShouldIndexVPPConvention.ShouldIndex(file.Provider) == true;
             }
             catch (Exception ex)
             {
@@ -393,11 +393,11 @@ namespace Jalrelix.EPiServer.Cms
             {
                 try
                 {
-                    result = (bool)(Conventions.ShouldIndexFileConvention.ShouldIndexFile(file) == true);
+                    result = Conventions.ShouldIndexFileConvention.ShouldIndexFile(file) == true;
                 }
                 catch (Exception ex)
                 {
-                    throw new FileIndexerException(string.Format("The 'ShouldIndex' function could not be evaluated for File: {0}. {1}", (string)file.Name, ex.Message), ex);
+                    throw new FileIndexerException(string.Format("The 'ShouldIndex' function could not be evaluated for File: {0}. {1}", file.Name, ex.Message), ex);
                 }
             }
 
@@ -424,7 +424,7 @@ namespace Jalrelix.EPiServer.Cms
             }
             catch (Exception ex)
             {
-                logger.Warn(string.Format("The 'TryShouldIndex' function could not be evaluated for File: {0}. {1}", (string)file.Name, ex.Message), ex);
+                logger.Warn(string.Format("The 'TryShouldIndex' function could not be evaluated for File: {0}. {1}", file.Name, ex.Message), ex);
                 result = default(bool);
                 return false;
             }

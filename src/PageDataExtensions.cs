@@ -38,7 +38,7 @@ namespace Jalrelix.EPiServer.Cms {
       page.ValidateNotNullArgument("page");
       // This is the local time of the call, not the page's change date, so indexing the same page
       // twice gives two different values.
-      return System.DateTime.Now;
+      return DateTime.Now;
     }
 
     /// <summary>
@@ -130,7 +130,7 @@ namespace Jalrelix.EPiServer.Cms {
 
       // Only files whose local path exists on disk are kept. The listing is copied first, but the
       // disk check is deferred until the caller enumerates the result.
-      var files = directory.GetFiles().ToList().Where(f => File.Exists(((VirtualFileEx)f).LocalPath));
+      var files = directory.GetFiles().ToList().Where(f => File.Exists(f.LocalPath));
 
       return files;
     }
