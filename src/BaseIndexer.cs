@@ -34,9 +34,7 @@ namespace Jalrelix.EPiServer.Cms
       {
       }
 
-      var result = EPiSearchClient.Instance.Index(file);
-
-      return result;
+      return EPiSearchClient.Instance.Index(file);
     }
 
     protected BulkResult Index(IEnumerable<UnifiedFile> files, int batchSize)

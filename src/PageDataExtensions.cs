@@ -130,9 +130,7 @@ namespace Jalrelix.EPiServer.Cms {
 
       // Only files whose local path exists on disk are kept. The listing is copied first, but the
       // disk check is deferred until the caller enumerates the result.
-      var files = directory.GetFiles().ToList().Where(f => File.Exists(f.LocalPath));
-
-      return files;
+      return directory.GetFiles().ToList().Where(f => File.Exists(f.LocalPath));
     }
   }
 }

@@ -545,9 +545,7 @@ namespace Jalrelix.EPiServer.Cms.Module
                     directory = directory.GetDirectories().Where(d => d.Name == splitPath[i]).First();
                 }
                 directory.BypassAccessCheck = true;
-                var file = directory.GetFiles().Where(f => f.Name == splitPath[splitPath.Length - 1]).First();
-
-                return file;
+                return directory.GetFiles().Where(f => f.Name == splitPath[splitPath.Length - 1]).First();
             }
             catch (Exception ex)
             {
